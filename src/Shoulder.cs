@@ -38,9 +38,8 @@ namespace Subassembly
                 }
                 else
                 {
-                    // When the library exists but the template does not, this returns before
-                    // loading it, so every method field and the proxy instance stay null.
-                    return;
+                    // When the library exists but the template does not, the library is kept
+                    // and loaded as it is.
                 }
             }
             if (recompile)

@@ -60,7 +60,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheProxyIsKeptUntilTheTemplateIsNewer()
+        public void TheProxyIsKeptUntilTheTemplateIsNewerOrMissing()
         {
             string output, error;
             RunHost(out output, out error);
@@ -73,6 +73,10 @@ namespace Tests
             Assert.Equal(0, RunHost(out output, out error));
             Assert.Contains("Changed: Shoulder", output);
             Assert.DoesNotContain("Draw: Shoulder", output);
+
+            File.Delete(Template);
+            Assert.Equal(0, RunHost(out output, out error));
+            Assert.Contains("Changed: Shoulder", output);
         }
 
         [Fact]
