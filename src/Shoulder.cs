@@ -67,8 +67,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {            
-            // Any load or reflection failure is swallowed, so fields assigned before the failure
-            // keep their values and the rest remain null.
+            // Any load or reflection failure is thrown on, so it escapes the static constructor as
+            // a TypeInitializationException instead of leaving the fields null.
             try
             {
                 System.Reflection.Assembly asmProxy = System.Reflection.Assembly.LoadFrom(dllFile);
@@ -84,6 +84,7 @@ namespace Subassembly
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
