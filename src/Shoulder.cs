@@ -32,9 +32,9 @@ namespace Subassembly
                     // A template written after the library triggers a rebuild, so edits to the
                     // template reach the loaded code.
                     DateTime dllFileTime = File.GetLastWriteTime(dllFile);
-                    DateTime todllFileTime = File.GetLastWriteTime(templateProxyFile);
+                    DateTime templateFileTime = File.GetLastWriteTime(templateProxyFile);
                     // delete and recompile if the source file is newer than the dll
-                    if (dllFileTime < todllFileTime) recompile = true;
+                    if (dllFileTime < templateFileTime) recompile = true;
                 }
                 else
                 {
