@@ -51,11 +51,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "641317e3c9d145ba9a6b0b959b87e8fb");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "13.3.854.0");
                 
-                string dllAsmWindows = "System.Windows.Forms.dll";
-                string dllAsmMsCSharp = "Microsoft.CSharp.dll";
-                string dllAsmMsSystem = "System.dll";
-                
-                string [] assembliesReferenced = {dllAsmWindows, dllAsmMsCSharp, dllAsmMsSystem};
+                string [] assembliesReferenced = {"System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll"};
                 // The old library is removed first so the compiler can write a fresh file at the
                 // same path.
                 if (File.Exists(dllFile)) File.Delete(dllFile);
